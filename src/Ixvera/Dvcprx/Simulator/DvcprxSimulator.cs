@@ -59,14 +59,15 @@ namespace Ixvera.Dvcprx.Simulator
 			}
 
 		/// <summary>
-		/// Only the RPC server is stopped here. The panel connection thread is left running, and a
-		/// Stop before Init would find a null server.
+		/// The RPC server and the panel connection thread are stopped here. A Stop before Init
+		/// would find a null server.
 		/// </summary>
 		public override Task Stop()
 			{
 			return mActiveObject.Schedule(() =>
 				{
 				mXmlRpcServer.Stop();
+				mPanelSimulatorConnection.Stop();
 				}
 			);
 			}
