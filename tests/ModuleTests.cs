@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
@@ -14,7 +16,9 @@ using Xunit;
 namespace Dvcprx.Tests
 	{
 	/// <summary>
-	/// Each test drives its own Pri2Module as a host does, over the fixed ports 8001 and 44953.
+	/// Each test drives its own Pri2Module as a host does, over the fixed ports 8001 and 44953. No
+	/// client connects before the ports listen: Mono's HttpListener fails on a connection that
+	/// arrives while it starts.
 	/// </summary>
 	public class ModuleTests : IDisposable
 		{
@@ -36,7 +40,7 @@ namespace Dvcprx.Tests
 			mModule.Init().Wait();
 			mModule.Connect().Wait();
 			mModule.Start().Wait();
-			Assert.True(WaitUntil(() => Accepts(8001)));
+			Assert.True(WaitUntil(() => Listening(8001) && Listening(44953)));
 			}
 
 		public void Dispose()
@@ -69,31 +73,22 @@ namespace Dvcprx.Tests
 			return false;
 			}
 
-		static TcpClient Connect(int port)
+		static bool Listening(int port)
 			{
-			try
-				{
-				return new TcpClient("127.0.0.1", port);
-				}
-			catch (SocketException)
-				{
-				return null;
-				}
+			return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == port);
 			}
 
 		static bool Accepts(int port)
 			{
-			TcpClient client = Connect(port);
-			if (client != null)
-				client.Close();
-			return client != null;
-			}
-
-		static TcpClient PanelClient()
-			{
-			TcpClient client = null;
-			Assert.True(WaitUntil(() => (client = Connect(44953)) != null));
-			return client;
+			try
+				{
+				new TcpClient("127.0.0.1", port).Close();
+				return true;
+				}
+			catch (SocketException)
+				{
+				return false;
+				}
 			}
 
 		static string Call(string body)
@@ -146,7 +141,7 @@ namespace Dvcprx.Tests
 		[Fact]
 		public void SoftPressSendsSoftOnOffRequestToThePanel()
 			{
-			using (TcpClient panel = PanelClient())
+			using (TcpClient panel = new TcpClient("127.0.0.1", 44953))
 				{
 				Assert.True(Traced("Client connected"));
 				panel.ReceiveTimeout = 5000;
@@ -169,7 +164,7 @@ namespace Dvcprx.Tests
 		[Fact]
 		public void PanelMessagesAreTraced()
 			{
-			using (TcpClient panel = PanelClient())
+			using (TcpClient panel = new TcpClient("127.0.0.1", 44953))
 				{
 				panel.GetStream().Write(BitConverter.GetBytes(3), 0, 4);
 				Assert.True(Traced("Button pressed"));
@@ -180,12 +175,13 @@ namespace Dvcprx.Tests
 		[Fact]
 		public async Task StopClosesBothPorts()
 			{
-			using (TcpClient panel = PanelClient())
+			using (TcpClient panel = new TcpClient("127.0.0.1", 44953))
 				{
 				Assert.True(Traced("Client connected"));
 				await mModule.Stop();
 				mStopped = true;
-				Assert.True(WaitUntil(() => !Accepts(8001) && !Accepts(44953)));
+				Assert.False(Accepts(8001));
+				Assert.False(Accepts(44953));
 				}
 			}
 

@@ -17,7 +17,7 @@ namespace Ixvera.Dvcprx.Simulator
 		IActiveObject mActiveObject;
 		readonly Thread mThread;
 
-		public void Stop() { mThread.Abort(); }
+		public void Stop() { mThread.Abort(); mThread.Join(); }
 
 		const int PANEL_SIMULATOR_PMP_PORT = 44953;
 
