@@ -91,7 +91,7 @@ namespace Dvcprx.Tests
 				}
 			}
 
-		static string Call(string body)
+		static string Post(string body)
 			{
 			using (var client = new WebClient())
 				return client.UploadString("http://127.0.0.1:8001/", body);
@@ -99,8 +99,8 @@ namespace Dvcprx.Tests
 
 		static string Call(string method, params string[] values)
 			{
-			return Call("<methodCall><methodName>" + method + "</methodName><params><param><value>"
-					+ string.Join("</value></param><param><value>", values) + "</value></param></params></methodCall>");
+			return Post("<methodCall><methodName>" + method + "</methodName><params>"
+					+ string.Concat(values.Select(v => "<param><value>" + v + "</value></param>")) + "</params></methodCall>");
 			}
 
 		const string Empty = "<string></string>";
@@ -108,8 +108,8 @@ namespace Dvcprx.Tests
 		[Fact]
 		public void QueriesAnswerTheirValues()
 			{
-			Assert.Contains("<i4>47</i4>", Call("<methodCall><methodName>getPageCounter</methodName></methodCall>"));
-			Assert.Contains("<string>467</string>", Call("<methodCall><methodName>prn_GetCounter</methodName></methodCall>"));
+			Assert.Contains("<i4>47</i4>", Call("getPageCounter"));
+			Assert.Contains("<string>467</string>", Call("prn_GetCounter"));
 			}
 
 		[Fact]
@@ -129,13 +129,13 @@ namespace Dvcprx.Tests
 		[Fact]
 		public void RequestErrorsAnswerFaults()
 			{
-			Assert.Contains("<int>-32601</int>", Call("<methodCall><methodName>noSuchMethod</methodName></methodCall>"));
+			Assert.Contains("<int>-32601</int>", Call("noSuchMethod"));
 			Assert.Contains("<int>-32602</int>", Call("getPageCounter", "<i4>1</i4>"));
 			Assert.Contains("<int>-32602</int>", Call("closeTray", "<string>1</string>"));
 			Assert.Contains("<int>-32602</int>", Call("closeTray", "<i4>one</i4>"));
 			Assert.Contains("<int>-32602</int>", Call("sendDfdErrorLocation", "<boolean>2</boolean>"));
-			Assert.Contains("<int>-32600</int>", Call("<methodResponse/>"));
-			Assert.Contains("<int>-32700</int>", Call("<methodCall>"));
+			Assert.Contains("<int>-32600</int>", Post("<methodResponse/>"));
+			Assert.Contains("<int>-32700</int>", Post("<methodCall>"));
 			}
 
 		[Fact]
@@ -147,7 +147,7 @@ namespace Dvcprx.Tests
 				panel.ReceiveTimeout = 5000;
 				foreach (string method in new[] { "SetSoftPressed", "prn_SetSoftPressed" })
 					{
-					Assert.Contains(Empty, Call("<methodCall><methodName>" + method + "</methodName></methodCall>"));
+					Assert.Contains(Empty, Call(method));
 					byte[] message = new byte[4];
 					Assert.Equal(4, panel.GetStream().Read(message, 0, 4));
 					Assert.Equal(new byte[] { 3, 0, 0, 0 }, message);
@@ -158,7 +158,7 @@ namespace Dvcprx.Tests
 		[Fact]
 		public void SoftPressWithoutPanelAnswersEmpty()
 			{
-			Assert.Contains(Empty, Call("<methodCall><methodName>SetSoftPressed</methodName></methodCall>"));
+			Assert.Contains(Empty, Call("SetSoftPressed"));
 			}
 
 		[Fact]

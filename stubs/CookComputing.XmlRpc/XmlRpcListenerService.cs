@@ -39,14 +39,17 @@ namespace CookComputing.XmlRpc
 				answer = new XElement("params", new XElement("param", new XElement("value",
 						new XElement(result is int ? "i4" : "string", result))));
 				}
+			catch (FaultException e)
+				{
+				answer = Fault(e.mCode, e.Message);
+				}
+			catch (TargetInvocationException e)
+				{
+				answer = Fault(-32500, e.InnerException.Message);
+				}
 			catch (Exception e)
 				{
-				int code = e is FaultException ? ((FaultException)e).mCode
-						: e is TargetInvocationException ? -32500 : -32700;
-				string message = e is TargetInvocationException ? e.InnerException.Message : e.Message;
-				answer = new XElement("fault", new XElement("value", new XElement("struct",
-						Member("faultCode", new XElement("int", code)),
-						Member("faultString", new XElement("string", message)))));
+				answer = Fault(-32700, e.Message);
 				}
 
 			byte[] body = Encoding.UTF8.GetBytes(new XElement("methodResponse", answer).ToString());
@@ -56,9 +59,13 @@ namespace CookComputing.XmlRpc
 			context.Response.Close();
 			}
 
-		static XElement Member(string name, XElement value)
+		static XElement Fault(int code, string message)
 			{
-			return new XElement("member", new XElement("name", name), new XElement("value", value));
+			return new XElement("fault", new XElement("value", new XElement("struct",
+					new XElement("member", new XElement("name", "faultCode"),
+						new XElement("value", new XElement("int", code))),
+					new XElement("member", new XElement("name", "faultString"),
+						new XElement("value", new XElement("string", message))))));
 			}
 
 		object Invoke(XElement call)

@@ -25,7 +25,7 @@ namespace Ixvera.Proglibs.Dus
 		static void Write(int level, string message, string file, string method)
 			{
 			Console.WriteLine("{0} {1} {2}.{3} {4}", level, Defines.ModuleName,
-					Path.GetFileNameWithoutExtension(file.Replace('\\', '/')), method, message);
+					Path.GetFileNameWithoutExtension(file), method, message);
 			}
 		}
 	}
