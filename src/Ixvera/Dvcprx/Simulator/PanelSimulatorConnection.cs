@@ -16,8 +16,21 @@ namespace Ixvera.Dvcprx.Simulator
 		{
 		IActiveObject mActiveObject;
 		readonly Thread mThread;
+		//	Create a listener
+		readonly TcpListener mListener = new TcpListener(IPAddress.Any, PANEL_SIMULATOR_PMP_PORT);
 
-		public void Stop() { mThread.Abort(); mThread.Join(); }
+		/// <summary>
+		/// Runs on the active object. Closing the listener and the client ends a blocked accept or
+		/// read, which an abort alone does not interrupt.
+		/// </summary>
+		public void Stop()
+			{
+			mListener.Stop();
+			if (mInner.Value.mClient != null)
+				mInner.Value.mClient.Close();
+			mThread.Abort();
+			mThread.Join();
+			}
 
 		const int PANEL_SIMULATOR_PMP_PORT = 44953;
 
@@ -36,14 +49,13 @@ namespace Ixvera.Dvcprx.Simulator
 
 			mThread = new Thread(() =>
 				{
-				//	Create a listener
-				TcpListener listener = new TcpListener(IPAddress.Any, PANEL_SIMULATOR_PMP_PORT);
-				listener.Start();
+				mListener.Start();
 
+				TcpClient client = null;
 				try
 					{
 					//	Let's wait for the connection!
-					TcpClient client = listener.AcceptTcpClient();
+					client = mListener.AcceptTcpClient();
 					// mClient is set through the active object so that ReportSoftOnOffRequest,
 					// which also runs there, sees it without a race.
 					mActiveObject.Schedule(() =>
@@ -90,7 +102,15 @@ namespace Ixvera.Dvcprx.Simulator
 					}
 				finally
 					{
-					listener.Stop();
+					mListener.Stop();
+					if (client != null)
+						{
+						client.Close();
+						mActiveObject.Schedule(() =>
+							{
+							mInner.Value.mClient = null;
+							});
+						}
 					}
 				});
 
