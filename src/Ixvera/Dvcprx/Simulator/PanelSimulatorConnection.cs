@@ -21,7 +21,7 @@ namespace Ixvera.Dvcprx.Simulator
 
 		/// <summary>
 		/// Runs on the active object. Closing the listener and the client ends a blocked accept or
-		/// read, which an abort alone does not interrupt.
+		/// read, which an abort alone need not interrupt.
 		/// </summary>
 		public void Stop()
 			{
