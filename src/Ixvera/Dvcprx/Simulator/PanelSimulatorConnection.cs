@@ -82,7 +82,7 @@ namespace Ixvera.Dvcprx.Simulator
 						//	PANEL_SIMULATOR_REPORT_SOFT_ON_OFF	0x0003
 						//	PANEL_SIMULATOR_REPORT_HARD_ON_OFF	0x0004
 
-						if (job == 3)
+						if (job == REPORT_SOFT_ON_OFF_REQUEST)
 							{
 							Dus.Trace2("Button pressed");
 
