@@ -65,14 +65,14 @@ namespace Ixvera.Dvcprx.Simulator
 						});
 
 					NetworkStream ns = client.GetStream();
-					int i;
+					int bytesRead;
 					do
 						{
 						byte[] message = new byte[4];
 						// Each message is read as a 4-byte integer in machine byte order. A short
 						// read leaves the remaining bytes zero, and a read of 0 bytes ends the
 						// loop.
-						i = ns.Read(message, 0, 4);
+						bytesRead = ns.Read(message, 0, 4);
 
 						int job = BitConverter.ToInt32(message, 0);
 						Dus.Trace2(job.ToString());
@@ -91,7 +91,7 @@ namespace Ixvera.Dvcprx.Simulator
 								});
 							}
 						}
-					while (i != 0);
+					while (bytesRead != 0);
 
 					Dus.Trace1("Disconnected");
 					client.Close();
