@@ -29,7 +29,7 @@ namespace Ixvera.Dvcprx.Simulator
 
 			// The listener thread starts at construction, so requests can arrive as soon as Init's
 			// work has run.
-			mThread = new Thread(new ThreadStart(DoCommand));
+			mThread = new Thread(DoCommand);
 			mThread.Start();
 			}
 
